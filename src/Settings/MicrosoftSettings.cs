@@ -1,0 +1,76 @@
+using Microsoft.Identity.Client;
+using Microsoft.Identity.Client.Extensions.Msal;
+
+namespace MelviZa.API.Settings;
+
+static class MicrosoftSettingsEx
+{
+    public static void ConfigureMicrosoft(this WebApplicationBuilder builder)
+    {
+        builder.Services.Configure<MicrosoftSettings>(builder.Configuration.GetSection("Microsoft"));
+
+        builder.Services.AddScoped<StorageCreationProperties>(sp =>
+        {
+            var settings = sp.GetRequiredService<IOptionsSnapshot<MicrosoftSettings>>().Value;
+            // Without a TokenCache section, resolving this service throws.
+            if (settings.TokenCache is null)
+                throw new NullReferenceException("Servizio MS Graph (TokenCache) non configurato.");
+
+            settings.TokenCache ??= new()
+            {
+                CacheFileName = "token_cache",
+                CacheDirectory = ".",
+                WithLinuxUnprotectedFiles = true
+            };
+
+            // The cache file is CacheFileName inside CacheDirectory.
+            var builderSt = new StorageCreationPropertiesBuilder(settings.TokenCache.CacheFileName, settings.TokenCache.CacheDirectory);
+
+            // On Linux this writes the cache as a plain file instead of using the keyring.
+            if (settings.TokenCache.WithLinuxUnprotectedFiles)
+                builderSt.WithLinuxUnprotectedFile();
+
+            return builderSt.Build();
+        });
+
+        builder.Services.AddSingleton<IPublicClientApplication>(sp =>
+        {
+            var settings = sp.GetRequiredService<IOptionsSnapshot<MicrosoftSettings>>().Value;
+            if (settings.Graph is null)
+                throw new NullReferenceException("Servizio MS Graph non configurato.");
+
+            IPublicClientApplication clientApp = PublicClientApplicationBuilder
+                .Create(settings.Graph.ClientId)
+                .Build();
+
+            // The DI factory cannot await, so the helper is created by blocking on it.
+            var s = MsalCacheHelper.CreateAsync(sp.GetRequiredService<StorageCreationProperties>()).ConfigureAwait(false).GetAwaiter().GetResult();
+
+
+            // Saves the user token cache to the file, so cached sign-ins outlive a restart.
+            s.RegisterCache(clientApp.UserTokenCache);
+
+            return clientApp;
+        });
+    }
+
+}
+
+class MicrosoftSettings
+{
+    public GraphSettings? Graph { get; set; }
+    public TokenCacheSettings? TokenCache { get; set; }
+}
+
+class GraphSettings
+{
+    public required string ClientId { get; set; }
+
+}
+
+class TokenCacheSettings
+{
+    public required string CacheFileName { get; set; }
+    public required string CacheDirectory { get; set; }
+    public bool WithLinuxUnprotectedFiles { get; set; }
+}
