@@ -13,7 +13,6 @@ using System.Linq.Dynamic.Core;
 using System.Security.Claims;
 using System.Text.RegularExpressions;
 using MelviZa.ViewModels.Security;
-using MelviZa.ViewModels.Translations;
 using Microsoft.AspNetCore.Routing;
 
 namespace MelviZa.API.Controllers;

@@ -141,7 +141,7 @@ internal sealed class MelviZaExpressionVisitor : ExpressionVisitor
         {
           var typed1Expression = Visit(node.Arguments[1])!;
           var method = typeof(DbFunctionsExtensions).GetMethod("Like",
-            [typeof(DbFunctions), typeof(string), typeof(string)]);
+            [typeof(Microsoft.EntityFrameworkCore.DbFunctions), typeof(string), typeof(string)]);
           if (method == null) throw new Exception("Impossibile trovare il metodo `DbFunctions.Like`");
           // EF.Functions is embedded as a constant because Like is an extension method that takes
           // it as its first argument.

@@ -2,7 +2,7 @@ using MelviZa.API.Database.Security;
 using MelviZa.Notifications;
 using Lib.Net.Http.WebPush;
 using Lib.Net.Http.WebPush.Authentication;
-using Lib.Net.Http.WebPush.Exceptions;
+using Microsoft.EntityFrameworkCore;
 using System.Net;
 using System.Runtime.CompilerServices;
 
@@ -26,7 +26,7 @@ public class NotificationService
             .Where(m => recipients.Contains(m.UserId))
             .ToAsyncEnumerable())
         {
-            var subscription = new PushSubscription(row.Endpoint, row.P256Dh, row.Auth);
+            var subscription = new PushSubscription { Endpoint = row.Endpoint, Keys = new Dictionary<string, string> { ["p256dh"] = row.P256Dh, ["auth"] = row.Auth } };
 
             var req = new PushMessage($"{topic}: {content}");
 

@@ -34,8 +34,11 @@ static class IdentitySettingsEx
                 opt.Tokens.PasswordResetTokenProvider = ResetPasswordTokenProvider.ProviderKey;
             })
             .AddRoles<Role>()
+            .AddEntityFrameworkStores<Database.Security.SecurityDb>()
             .AddClaimsPrincipalFactory<AppClaimsPrincipalFactory>()
-            .AddDefaultTokenProviders();
+            .AddDefaultTokenProviders()
+            .AddTokenProvider<ConfirmationEmailTokenProvider>(ConfirmationEmailTokenProvider.ProviderKey)
+            .AddTokenProvider<ResetPasswordTokenProvider>(ResetPasswordTokenProvider.ProviderKey);
 
         builder.Services.AddScoped<IEmailSender<User>, IdentityEmailSender>();
 

@@ -1,10 +1,10 @@
 using MelviZa.API.Database.Tenants;
+using MelviZa.API.Extensions;
 using MelviZa.Collections;
 using MelviZa.Entity;
 using MelviZa.Extensions;
 using MelviZa.IO;
 using MelviZa.Reflection;
-using MelviZa.StandardLibrary.Abstractions;
 using MelviZa.Storage;
 using MelviZa.Storage.Models;
 using MelviZa.Storage.ViewModels;
@@ -1047,12 +1047,12 @@ public sealed class LocalBlobStorage : IBlobStorage
             // ================================================================
             int count = 0;
             Blob[] blobs = await _db.Blobs.ToArrayAsync(cancellationToken);
-            foreach (var batch in BlobFileSystem.GetSnapshotsInChunk())
+            foreach (var batch in BlobFileSystem.GetSnapshotsInChunk(session.TenantId ?? "A000"))
             {
                 foreach (var snapshotId in await batch.EachAsync(async sid => await _db.Snapshots.AnyAsync(s => s.Id == sid, cancellationToken))
                                               .Where(s => s.Result == false)
                                               .Select(s => s.Item)
-                                              .ToHashSetAsync(cancellationToken))
+                                              .ToHashSetAsync(cancellationToken: cancellationToken))
                     foreach (string item in Directory.EnumerateFileSystemEntries(
                         Path.Combine(BlobFileSystem.Current.RootPath, session.TenantId ?? "A000", PublicBase32.Encode((snapshotId ?? "").Split('@'))),
                         "*",

@@ -63,9 +63,9 @@ public abstract class SecuritySeeder
 
 		// Both users end up in exactly the administrator roles of all tenants, replacing whatever
 		// roles they had.
-		await UpsertUserAsync("SA", "SA@local.ext", true, "<SA_PASSWORD>", [.. roles]);
+		await UpsertUserAsync("SA", "SA@local.ext", true, Environment.GetEnvironmentVariable("SA_PASSWORD") ?? "<SA_PASSWORD>", [.. roles]);
 
-		await UpsertUserAsync("Admin", "Admin@local.ext", true, "<ADMIN_PASSWORD>", [.. roles]);
+		await UpsertUserAsync("Admin", "Admin@local.ext", true, Environment.GetEnvironmentVariable("ADMIN_PASSWORD") ?? "<ADMIN_PASSWORD>", [.. roles]);
 	}
 
 	protected async Task<Tenant> UpsertTenantAsync(string tenantId, string name, CancellationToken cancellationToken = default)

@@ -9,6 +9,9 @@ namespace MelviZa.API.Database.Security;
 public abstract class SecurityDb(DbContextOptions options)
     : IdentityDbContext<User, Role, string>(options)
 {
+    public DbSet<ClaimTemplate> ClaimTemplates => Set<ClaimTemplate>();
+    public DbSet<MelviZa.Notifications.WebPushSubscription> WebPush => Set<MelviZa.Notifications.WebPushSubscription>();
+
     /// <summary>
     /// This override adds no behaviour of its own. Providers come from the options passed to the
     /// constructor.

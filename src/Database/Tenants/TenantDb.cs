@@ -16,6 +16,9 @@ namespace MelviZa.API.Database.Tenants
         /// </summary>
         private Session _session;
 
+        public DbSet<Blob> Blobs => Set<Blob>();
+        public DbSet<BlobSnapshot> Snapshots => Set<BlobSnapshot>();
+
         protected TenantDb(Session session, DbContextOptions options)
             : base(options)
         {
