@@ -40,7 +40,7 @@ static class IdentitySettingsEx
             .AddTokenProvider<ConfirmationEmailTokenProvider>(ConfirmationEmailTokenProvider.ProviderKey)
             .AddTokenProvider<ResetPasswordTokenProvider>(ResetPasswordTokenProvider.ProviderKey);
 
-        builder.Services.AddScoped<IEmailSender<User>, IdentityEmailSender>();
+        builder.Services.AddTransient<IEmailSender<User>, IdentityEmailSender>();
 
 
         // Accepted codes reach back over the lifespan divided by the step: 8 h / 5 min = 96 steps.

@@ -1,0 +1,94 @@
+using System.Net.Http.Json;
+using MelviZa.API.Database.Tenants;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MelviZa.API.Tests;
+
+/// <summary>
+/// Starts the program once, on MariaDB emptied of this program's databases, and waits until
+/// SetupWorker has migrated and seeded them. Settings come from the environment as for the
+/// server: Database__Host, Database__Username, Database__Password, SA_PASSWORD, ADMIN_PASSWORD.
+/// </summary>
+public sealed class ServerFixture : IAsyncLifetime
+{
+    public static readonly string StorageRoot = Path.Combine(Path.GetTempPath(), "melviza-tests-" + Guid.NewGuid().ToString("N"));
+    public static string SaPassword => Environment.GetEnvironmentVariable("SA_PASSWORD")!;
+
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("Storage__RootPath", StorageRoot);
+        await DropDatabasesAsync();
+        Factory = await StartAsync();
+    }
+
+    public async Task DisposeAsync() => await Factory.DisposeAsync();
+
+    /// <summary>
+    /// A new instance of the program, returned once the tenant A000's database is migrated.
+    /// </summary>
+    public static async Task<WebApplicationFactory<Program>> StartAsync()
+    {
+        var factory = new WebApplicationFactory<Program>();
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                using var scope = factory.Services.CreateScope();
+                scope.ServiceProvider.GetRequiredService<Session>().TenantId = "A000";
+                var db = scope.ServiceProvider.GetRequiredService<TenantDb>();
+                if (!(await db.Database.GetPendingMigrationsAsync()).Any())
+                {
+                    await db.Blobs.AnyAsync();
+                    return factory;
+                }
+            }
+            catch (Exception) when (i < 120)
+            {
+            }
+            await Task.Delay(500);
+        }
+    }
+
+    private static async Task DropDatabasesAsync()
+    {
+        var host = (Environment.GetEnvironmentVariable("Database__Host") ?? "localhost:3306").Split(':');
+        var csb = new MySqlConnectionStringBuilder
+        {
+            Server = host[0],
+            Port = host.Length > 1 ? uint.Parse(host[1]) : 3306,
+            UserID = Environment.GetEnvironmentVariable("Database__Username") ?? "melviza",
+            Password = Environment.GetEnvironmentVariable("Database__Password"),
+        };
+        await using var connection = new MySqlConnection(csb.ConnectionString);
+        await connection.OpenAsync();
+        var names = new List<string>();
+        await using (var reader = await new MySqlCommand($"SHOW DATABASES LIKE '{Global.AppName}\\_%'", connection).ExecuteReaderAsync())
+            while (await reader.ReadAsync())
+                names.Add(reader.GetString(0));
+        foreach (var name in names)
+            await new MySqlCommand($"DROP DATABASE `{name}`", connection).ExecuteNonQueryAsync();
+    }
+
+    /// <summary>
+    /// A client signed in with the identity cookie, working on the given tenant.
+    /// </summary>
+    public async Task<HttpClient> SignInAsync(string user = "SA", string? password = null, string tenant = "A000")
+    {
+        var client = Factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var response = await client.PostAsJsonAsync("/api/identity/login?useCookies=true", new { email = user, password = password ?? SaPassword });
+        response.EnsureSuccessStatusCode();
+        client.DefaultRequestHeaders.Add("Cookie", string.Join("; ", response.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0])));
+        client.DefaultRequestHeaders.Add("X-Tenant-Id", tenant);
+        return client;
+    }
+}
+
+[CollectionDefinition("server")]
+public class ServerCollection : ICollectionFixture<ServerFixture>;

@@ -1,0 +1,91 @@
+using System.Net;
+using System.Net.Http.Json;
+using MelviZa.API.Database.Security;
+using MelviZa.API.Database.Security.Models;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MelviZa.API.Tests;
+
+/// <summary>
+/// The start: databases, seeding, sign-in and the license endpoint.
+/// </summary>
+[Collection("server")]
+public class StartTests(ServerFixture server)
+{
+    private static async Task<object[]> SeededAsync(SecurityDb db) =>
+    [
+        await db.Set<Tenant>().Select(t => t.TenantId).OrderBy(t => t).ToArrayAsync(),
+        await db.ClaimTemplates.Select(t => t.Id).OrderBy(t => t).ToArrayAsync(),
+        await db.RoleClaims.Where(c => c.RoleId == "A000.Amministratori").Select(c => c.ClaimValue).OrderBy(c => c).ToArrayAsync(),
+        await db.Users.Select(u => u.UserName).OrderBy(u => u).ToArrayAsync(),
+        await db.UserRoles.Where(r => r.RoleId == "A000.Amministratori").CountAsync(),
+    ];
+
+    [Fact]
+    public async Task StartMigratesSeedsAndARestartKeepsOtherData()
+    {
+        using (var scope = server.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<SecurityDb>();
+            Assert.Empty(await db.Database.GetPendingMigrationsAsync());
+            var seeded = await SeededAsync(db);
+            Assert.Contains("A000", (string[])seeded[0]);
+            Assert.Equal(["Groups.CanManage", "Tenants.CanManage", "Users.CanManage"], (string[])seeded[1]);
+            Assert.Equal(["A000.Groups.CanManage", "A000.Tenants.CanManage", "A000.Users.CanManage"], (string?[])seeded[2]);
+            Assert.Equal(["Admin", "SA"], ((string?[])seeded[3]).Where(u => u is "Admin" or "SA"));
+        }
+
+        string stamp;
+        object[] before;
+        using (var scope = server.Factory.Services.CreateScope())
+        {
+            var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
+            await roles.CreateAsync(new Role { Id = "A000.Restart", Name = "A000.Restart", TenantId = "A000" });
+            var db = scope.ServiceProvider.GetRequiredService<SecurityDb>();
+            before = await SeededAsync(db);
+            stamp = (await db.Users.SingleAsync(u => u.UserName == "Admin")).ConcurrencyStamp!;
+        }
+
+        await using var second = new WebApplicationFactory<Program>();
+        using (var scope = second.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<SecurityDb>();
+            for (int i = 0; i < 120 && (await db.Users.AsNoTracking().SingleAsync(u => u.UserName == "Admin")).ConcurrencyStamp == stamp; i++)
+                await Task.Delay(250);
+            await Task.Delay(500);
+            Assert.Equal(before, await SeededAsync(db));
+            Assert.NotNull(await db.Roles.FindAsync("A000.Restart"));
+        }
+    }
+
+    [Fact]
+    public async Task LoginSetsACookieThatAuthorisesCalls()
+    {
+        var anonymous = server.Factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var wrong = await anonymous.PostAsJsonAsync("/api/identity/login?useCookies=true", new { email = "SA", password = "wrong" });
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/identity/users/me")).StatusCode);
+
+        var client = await server.SignInAsync();
+        var me = await client.GetFromJsonAsync<Dictionary<string, object>>("/api/identity/users/me");
+        Assert.Equal("SA", me!["userName"].ToString());
+    }
+
+    [Fact]
+    public async Task LicenseIsEchoedOnlyWhenConfigured()
+    {
+        var client = server.Factory.CreateClient();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/license")).StatusCode);
+
+        Global.HandleMigration = false;
+        await using var licensed = server.Factory.WithWebHostBuilder(b => b.UseSetting("Syncfusion:License", "test-value"));
+        var response = await licensed.CreateClient().GetAsync("/api/license");
+        Global.HandleMigration = true;
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("test-value", await response.Content.ReadAsStringAsync());
+    }
+}
