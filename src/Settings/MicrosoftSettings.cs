@@ -12,10 +12,7 @@ static class MicrosoftSettingsEx
         builder.Services.AddScoped<StorageCreationProperties>(sp =>
         {
             var settings = sp.GetRequiredService<IOptionsSnapshot<MicrosoftSettings>>().Value;
-            // Without a TokenCache section, resolving this service throws.
-            if (settings.TokenCache is null)
-                throw new NullReferenceException("Servizio MS Graph (TokenCache) non configurato.");
-
+            // Without a TokenCache section, the cache is the file "token_cache" in the working folder.
             settings.TokenCache ??= new()
             {
                 CacheFileName = "token_cache",
