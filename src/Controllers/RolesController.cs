@@ -91,7 +91,7 @@ public partial class RolesController : ControllerBase
     [MelviZaAuthorize(Roles = "Groups.CanManage")]
     public async Task<IActionResult> Post([FromBody] RoleVM viewModel)
     {
-        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == "Tenants.CanManage") && __session.TenantId != viewModel.TenantId)
+        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(__session.TenantId ?? "", "Tenants.CanManage")) && __session.TenantId != viewModel.TenantId)
         {
             return BadRequest("Non è possibile aggiungere un ruolo ad una azienda di cui non si è amministratori.");
         }
@@ -135,7 +135,7 @@ public partial class RolesController : ControllerBase
                 return NotFound();
             }
 
-            if (!User.HasClaim(c => c.Type == "Permission" && c.Value == "Tenants.CanManage") && (__session.TenantId != role.TenantId || __session.TenantId != viewModel.TenantId))
+            if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(__session.TenantId ?? "", "Tenants.CanManage")) && (__session.TenantId != role.TenantId || __session.TenantId != viewModel.TenantId))
             {
                 return BadRequest("Non è possibile modificare un ruolo di una azienda di cui non si è amministratori.");
             }
@@ -185,7 +185,7 @@ public partial class RolesController : ControllerBase
             return BadRequest("Non è possibile eliminare il Ruolo Amministratori.");
         }
 
-        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == "Tenants.CanManage") && __session.TenantId != role.TenantId)
+        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(__session.TenantId ?? "", "Tenants.CanManage")) && __session.TenantId != role.TenantId)
         {
             return BadRequest("Non è possibile eliminare un ruolo di una azienda di cui non si è amministratori.");
         }

@@ -133,7 +133,7 @@ public class UserRolesController : ControllerBase
         if (user == null) return NotFound();
         var role = await _roleManager.FindByIdAsync(vals[1]!);
         if (role?.Name == null) return NotFound();
-        if (user.UserName == User.Identity?.Name && role.Name == "Amministratori")
+        if (user.UserName == User.Identity?.Name && role.Name.EndsWith("Amministratori"))
         {
             return BadRequest("Non è possibile togliersi dal gruppo amministratori");
         }

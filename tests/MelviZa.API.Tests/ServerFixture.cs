@@ -1,9 +1,18 @@
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using MelviZa.API.Database.Tenants;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using MimeKit;
 using MySqlConnector;
+using SmtpServer;
+using SmtpServer.Authentication;
+using SmtpServer.Protocol;
+using SmtpServer.Storage;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -21,14 +30,52 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
 
+    /// <summary>
+    /// The messages the program sent through SMTP (with AUTH) to the in-process server.
+    /// </summary>
+    public static readonly ConcurrentQueue<MimeMessage> Mails = new();
+    private SmtpServer.SmtpServer? smtp;
+
     public async Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable("Storage__RootPath", StorageRoot);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var mailbox = new Mailbox(Guid.NewGuid().ToString("N"));
+        var services = new SmtpServer.ComponentModel.ServiceProvider();
+        services.Add((IMessageStore)mailbox);
+        services.Add((IUserAuthenticator)mailbox);
+        smtp = new SmtpServer.SmtpServer(new SmtpServerOptionsBuilder().ServerName("localhost")
+            .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, port)).AllowUnsecureAuthentication(true).AuthenticationRequired(true)).Build(), services);
+        _ = smtp.StartAsync(CancellationToken.None);
+        foreach (var (key, value) in new[] { ("Type", "smtp"), ("Smtp__Host", "127.0.0.1"), ("Smtp__Port", port.ToString()),
+            ("Smtp__Username", "melviza"), ("Smtp__Password", mailbox.Password), ("Sender__Address", "noreply@local.ext") })
+            Environment.SetEnvironmentVariable("Email__" + key, value);
         await DropDatabasesAsync();
         Factory = await StartAsync();
     }
 
-    public async Task DisposeAsync() => await Factory.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await Factory.DisposeAsync();
+        smtp?.Shutdown();
+    }
+
+    private sealed class Mailbox(string secret) : MessageStore, IUserAuthenticator
+    {
+        public string Password => secret;
+
+        public Task<bool> AuthenticateAsync(ISessionContext context, string user, string password, CancellationToken cancellationToken) =>
+            Task.FromResult(user == "melviza" && password == Password);
+
+        public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+        {
+            Mails.Enqueue(MimeMessage.Load(new MemoryStream(buffer.ToArray())));
+            return Task.FromResult(SmtpResponse.Ok);
+        }
+    }
 
     /// <summary>
     /// A new instance of the program, returned once the tenant A000's database is migrated.
