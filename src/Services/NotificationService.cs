@@ -23,7 +23,7 @@ public class NotificationService
     {
         // An empty recipient list matches no rows, so nothing is sent.
         await foreach (var row in db.WebPush.AsNoTracking()
-            .Where(m => recipients.Contains(m.UserId))
+            .Where(m => EF.Constant(recipients).Contains(m.UserId))
             .ToAsyncEnumerable())
         {
             var subscription = new PushSubscription { Endpoint = row.Endpoint, Keys = new Dictionary<string, string> { ["p256dh"] = row.P256Dh, ["auth"] = row.Auth } };

@@ -32,7 +32,9 @@ static class MicrosoftSettingsEx
 
         builder.Services.AddSingleton<IPublicClientApplication>(sp =>
         {
-            var settings = sp.GetRequiredService<IOptionsSnapshot<MicrosoftSettings>>().Value;
+            // IOptionsSnapshot and StorageCreationProperties are scoped, so they are resolved from a temporary scope.
+            using var scope = sp.CreateScope();
+            var settings = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<MicrosoftSettings>>().Value;
             if (settings.Graph is null)
                 throw new NullReferenceException("Servizio MS Graph non configurato.");
 
@@ -41,7 +43,7 @@ static class MicrosoftSettingsEx
                 .Build();
 
             // The DI factory cannot await, so the helper is created by blocking on it.
-            var s = MsalCacheHelper.CreateAsync(sp.GetRequiredService<StorageCreationProperties>()).ConfigureAwait(false).GetAwaiter().GetResult();
+            var s = MsalCacheHelper.CreateAsync(scope.ServiceProvider.GetRequiredService<StorageCreationProperties>()).ConfigureAwait(false).GetAwaiter().GetResult();
 
 
             // Saves the user token cache to the file, so cached sign-ins outlive a restart.
