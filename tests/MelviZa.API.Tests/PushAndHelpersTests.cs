@@ -39,19 +39,6 @@ public class PushAndHelpersTests(ServerFixture server)
     private static byte[] Point(ECParameters key) => [0x04, .. key.Q.X!, .. key.Q.Y!];
 
     /// <summary>
-    /// A second instance of the program with the given settings, that neither migrates nor seeds.
-    /// </summary>
-    private async Task<WebApplicationFactory<Program>> StartWithAsync(params (string Key, string Value)[] settings)
-    {
-        Global.HandleMigration = false;
-        var app = server.Factory.WithWebHostBuilder(b => { foreach (var (key, value) in settings) b.UseSetting(key, value); });
-        // SetupWorker reads the flag once it runs, so the flag is restored only after it has ended.
-        await app.Services.GetServices<IHostedService>().OfType<BackgroundService>().Single(w => w.GetType().Name == "SetupWorker").ExecuteTask!;
-        Global.HandleMigration = true;
-        return app;
-    }
-
-    /// <summary>
     /// The browser's side of RFC 8291: decrypts an aes128gcm push message body.
     /// </summary>
     private static string Decrypt(byte[] body, ECDiffieHellman browser, byte[] auth)
@@ -75,7 +62,7 @@ public class PushAndHelpersTests(ServerFixture server)
         await using var push = await StandInPushService.StartAsync();
         using var vapid = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var vapidKey = vapid.ExportParameters(true);
-        await using var app = await StartWithAsync(("Vapid:PublicKey", B64(Point(vapidKey))), ("Vapid:PrivateKey", B64(vapidKey.D!)));
+        await using var app = await server.StartWithAsync(("Vapid:PublicKey", B64(Point(vapidKey))), ("Vapid:PrivateKey", B64(vapidKey.D!)));
         var client = app.CreateClient();
         (await client.PostAsJsonAsync("/api/identity/login?useCookies=true", new { email = "SA", password = ServerFixture.SaPassword })).EnsureSuccessStatusCode();
 
@@ -128,7 +115,7 @@ public class PushAndHelpersTests(ServerFixture server)
             {"Account":{"u.t-login.microsoftonline.com-t":{"home_account_id":"u.t","environment":"login.microsoftonline.com","realm":"t","local_account_id":"u","username":"anna@contoso.com","authority_type":"MSSTS"}},
              "RefreshToken":{"u.t-login.microsoftonline.com-refreshtoken-CLIENT--":{"home_account_id":"u.t","environment":"login.microsoftonline.com","credential_type":"RefreshToken","client_id":"CLIENT","secret":"x"}}}
             """.Replace("CLIENT", clientId));
-        await using var app = await StartWithAsync(("Microsoft:Graph:ClientId", clientId), ("Microsoft:TokenCache:CacheFileName", "cache.json"),
+        await using var app = await server.StartWithAsync(("Microsoft:Graph:ClientId", clientId), ("Microsoft:TokenCache:CacheFileName", "cache.json"),
             ("Microsoft:TokenCache:CacheDirectory", folder), ("Microsoft:TokenCache:WithLinuxUnprotectedFiles", "true"));
         var client = app.Services.GetRequiredService<IPublicClientApplication>();
 

@@ -4,9 +4,11 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using MelviZa.API.Database.Tenants;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using MimeKit;
 using MySqlConnector;
 using SmtpServer;
@@ -121,6 +123,19 @@ public sealed class ServerFixture : IAsyncLifetime
                 names.Add(reader.GetString(0));
         foreach (var name in names)
             await new MySqlCommand($"DROP DATABASE `{name}`", connection).ExecuteNonQueryAsync();
+    }
+
+    /// <summary>
+    /// A second instance of the program with the given settings, that neither migrates nor seeds.
+    /// </summary>
+    public async Task<WebApplicationFactory<Program>> StartWithAsync(params (string Key, string Value)[] settings)
+    {
+        Global.HandleMigration = false;
+        var app = Factory.WithWebHostBuilder(b => { foreach (var (key, value) in settings) b.UseSetting(key, value); });
+        // SetupWorker reads the flag once it runs, so the flag is restored only after it has ended.
+        await app.Services.GetServices<IHostedService>().OfType<BackgroundService>().Single(w => w.GetType().Name == "SetupWorker").ExecuteTask!;
+        Global.HandleMigration = true;
+        return app;
     }
 
     /// <summary>

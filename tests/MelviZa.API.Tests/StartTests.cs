@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using MelviZa.API.Database.Security;
 using MelviZa.API.Database.Security.Models;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -81,10 +80,8 @@ public class StartTests(ServerFixture server)
         var client = server.Factory.CreateClient();
         Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/license")).StatusCode);
 
-        Global.HandleMigration = false;
-        await using var licensed = server.Factory.WithWebHostBuilder(b => b.UseSetting("Syncfusion:License", "test-value"));
+        await using var licensed = await server.StartWithAsync(("Syncfusion:License", "test-value"));
         var response = await licensed.CreateClient().GetAsync("/api/license");
-        Global.HandleMigration = true;
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("test-value", await response.Content.ReadAsStringAsync());
     }
