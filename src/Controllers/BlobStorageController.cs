@@ -210,7 +210,8 @@ namespace MelviZa.API.Controllers
         [DisableRequestSizeLimit]
         public async Task<IActionResult> PullAsync(
             [FromQuery] string blobId,
-            [FromQuery] string snapshotId)
+            [FromQuery] string? snapshotId,
+            [FromQuery] long? hashcode)
         {
             // EN: Receive binary stream.
             // IT: Ricevi l'input binario.
@@ -228,6 +229,7 @@ namespace MelviZa.API.Controllers
             {
                 BlobId = blobId,
                 SnapshotId = snapshotId,
+                Hashcode = hashcode,
             },
             stream);
 

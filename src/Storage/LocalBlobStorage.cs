@@ -67,7 +67,7 @@ public sealed class LocalBlobStorage : IBlobStorage
                 .Select(b => new
                 {
                     b.Id,
-                    SnapshotId = b.Id,
+                    SnapshotId = b.SnapshotId,
                     Name = b.Snapshot.Name ?? "N/A",
                     Updated = b.Updated,
                     UpdatedBy = b.UpdatedBy,
@@ -102,7 +102,7 @@ public sealed class LocalBlobStorage : IBlobStorage
                     .Select(b => new BlobVM()
                     {
                         Id = b.Id,
-                        SnapshotId = b.Id,
+                        SnapshotId = b.SnapshotId,
                         Name = b.Name,
                         Size = b.Size,
                         Expires = b.Expires,
@@ -115,8 +115,12 @@ public sealed class LocalBlobStorage : IBlobStorage
             }
 
             // Query Folder List
+            // I valori dell'attributo cwd tra i blob sotto il percorso
             // ================================================================
+            var qry_under = FilterByAttributes(_db.Set<Blob>(), (request.Hierarchy ?? "").Split('/', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+                .Zip((request.Path ?? "").Split('/', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries), (k, v) => new AttributeFilter { Attribute = k, Value = v }).ToArray());
             var qry_folders = _db.Set<BlobAttribute>()
+                .Where(ba => ba.Key == cwd && qry_under.Any(b => b.SnapshotId == ba.SnapshotId))
                 .GroupBy(ba => new
                 {
                     ba.Key,
@@ -136,8 +140,7 @@ public sealed class LocalBlobStorage : IBlobStorage
                 // ================================================================
                 Dictionary<string, string> pagination = new Dictionary<string, string>
                 {
-                    { "updated", "Updated" },
-                    { "name", "Key" },
+                    { "name", "Value" },
                 };
 
                 // Paginate Query
@@ -233,6 +236,9 @@ public sealed class LocalBlobStorage : IBlobStorage
                         LockId = request.LockId,
                         LockEnd = request.LockTimeout.HasValue ? DateTime.Now.AddSeconds(request.LockTimeout.Value) : null
                     });
+                    // The new blob is saved before its first snapshot: the two records point at
+                    // each other, and EF can't insert both in one SaveChanges.
+                    await _db.SaveChangesAsync(cancellationToken);
 
                     // Force Overwrite
                     // In quanto nuovo abbiamo fatto anche override dello
@@ -254,17 +260,6 @@ public sealed class LocalBlobStorage : IBlobStorage
                 if (snapshot is null)
                     return NotFound<PushResponse>();
 
-                // Assign
-                // ================================================================
-                blob.SnapshotId = snapshot.Id;
-                snapshot.BlobId = blob.Id;
-
-                // Assign Basic Properties
-                // ================================================================
-                snapshot.Name = request.Name!;
-                snapshot.Expires = request.Expires;
-                snapshot.Size = request.Size;
-
                 // Check Lock
                 // Dopo un eventuale creazione di un nuovo blob e snapshot.
                 // Posso quindi verificare se esiste lock e nel caso acquisirlo
@@ -285,10 +280,8 @@ public sealed class LocalBlobStorage : IBlobStorage
                         };
                 }
 
-                // TakeSnapshotAsync moves blob.SnapshotId to a fresh copy, but the local
-                // `snapshot` variable still refers to the previous snapshot. The attribute, name
-                // and hash changes below therefore apply to that earlier record, and
-                // blob.SnapshotId is not reassigned afterward.
+                // TakeSnapshotAsync moves blob.SnapshotId to a fresh copy: the new values below
+                // go to that copy, and the previous snapshot keeps the old version.
                 if (!request.Overwrite)
                 {
                     // Take Snapshot
@@ -311,7 +304,19 @@ public sealed class LocalBlobStorage : IBlobStorage
                             ErrorMessage = takeSnapshotResponse.ErrorMessage,
                             Status = takeSnapshotResponse.Status
                         };
+                    snapshot = (await FindAsync<BlobSnapshot>(blob.SnapshotId!, cancellationToken))!;
                 }
+
+                // Assign
+                // ================================================================
+                blob.SnapshotId = snapshot.Id;
+                snapshot.BlobId = blob.Id;
+
+                // Assign Basic Properties
+                // ================================================================
+                snapshot.Name = request.Name!;
+                snapshot.Expires = request.Expires;
+                snapshot.Size = request.Size;
 
                 // Attributes
                 // Elimino preventivamente gli attributi
@@ -397,7 +402,7 @@ public sealed class LocalBlobStorage : IBlobStorage
             response.Blob = new BlobVM
             {
                 Id = blob.Id,
-                Attributes = snapshot.Attributes.ToDictionary(a => a.Key, a => a.Value),
+                Attributes = request.Attributes,
                 Expires = snapshot.Expires,
                 Hashcode = snapshot.Hashcode,
                 Name = snapshot.Name!,
@@ -526,7 +531,7 @@ public sealed class LocalBlobStorage : IBlobStorage
                 Hashcode = snapshot.Hashcode,
                 Updated = blob.Updated,
                 UpdatedBy = blob.UpdatedBy,
-                Attributes = snapshot.Attributes.ToDictionary(a => a.Key, a => a.Value),
+                Attributes = await _db.Set<BlobAttribute>().Where(a => a.SnapshotId == snapshot.Id).ToDictionaryAsync(a => a.Key, a => a.Value, cancellationToken),
             };
         }
         catch (Exception e)
@@ -553,7 +558,7 @@ public sealed class LocalBlobStorage : IBlobStorage
                 // Oppure se non c'è vuol dire non esiste più o ha già una cancellazione e di conseguenza lo
                 // ignoriamo come non trovato, l'effetto a livello client è comunque uguale, va a buon fine
                 // ================================================================
-                Blob? blob = await _db.FindAsync<Blob>([request.BlobId!, cancellationToken], cancellationToken: cancellationToken);
+                Blob? blob = await _db.FindAsync<Blob>([request.BlobId!], cancellationToken: cancellationToken);
                 if (blob is null)
                     return DeleteResponse.Ok();
 
@@ -1053,14 +1058,12 @@ public sealed class LocalBlobStorage : IBlobStorage
                                               .Where(s => s.Result == false)
                                               .Select(s => s.Item)
                                               .ToHashSetAsync(cancellationToken: cancellationToken))
+                    // The entry is the orphan snapshot folder itself, removed with its files.
                     foreach (string item in Directory.EnumerateFileSystemEntries(
-                        Path.Combine(BlobFileSystem.Current.RootPath, session.TenantId ?? "A000", PublicBase32.Encode((snapshotId ?? "").Split('@'))),
-                        "*",
-                        SearchOption.AllDirectories))
+                        Path.Combine(BlobFileSystem.Current.RootPath, session.TenantId ?? "A000"),
+                        PublicBase32.Encode((snapshotId ?? "").Split('@')),
+                        SearchOption.TopDirectoryOnly))
                     {
-                        // Directories are removed recursively. A directory enumerated later that
-                        // was already removed with its parent can make a following call throw; the
-                        // catch would report GeneralFailure after partial cleanup.
                         if (item.IsFile())
                             File.Delete(item);
                         else
@@ -1105,8 +1108,7 @@ public sealed class LocalBlobStorage : IBlobStorage
     /// <summary>
     /// Turns Hierarchy (attribute keys) and Path (values) into equality filters, one per key. For
     /// example, Hierarchy "Category/Type" with Path "Books" gives Category == "Books" and Type
-    /// absent, and cwd becomes "Type". With an empty Path no filters are added, so every blob
-    /// matches. The cwd value is returned but not used by RetrieveAsync.
+    /// absent, and cwd becomes "Type". With an empty Path, Category is absent and cwd is "Category".
     /// </summary>
     private IQueryable<Blob> FilterByPath(
         IQueryable<Blob> query,
@@ -1129,13 +1131,13 @@ public sealed class LocalBlobStorage : IBlobStorage
         // Query Attributi
         // ================================================================
         List<AttributeFilter> filters = new List<AttributeFilter>();
-        if (!string.IsNullOrWhiteSpace(request.Path))
+        if (items.Length > 0)
         {
-            string[] attributes = request.Path.Split('/', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < items.Length; i++)
+            string[] attributes = (request.Path ?? "").Split('/', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < items.Length && i <= attributes.Length; i++)
             {
                 // The first key beyond the supplied values is the level being browsed, so it
-                // becomes cwd.
+                // becomes cwd; the keys below it are not filtered.
                 if (i == attributes.Length)
                     cwd = items[i];
 
@@ -1174,7 +1176,8 @@ public sealed class LocalBlobStorage : IBlobStorage
             }
             else
             {
-                IQueryable<BlobAttribute> qry_attributes = _db.Set<BlobAttribute>();
+                IQueryable<BlobAttribute> qry_attributes = _db.Set<BlobAttribute>()
+                    .Where(a => a.Key == filter.Attribute);
 
                 // Blob
                 // ================================================================
@@ -1199,8 +1202,6 @@ public sealed class LocalBlobStorage : IBlobStorage
                                 b.Value == filter.Value);
                         break;
                 }
-                // In the non-null case the attribute query is not restricted to filter.Attribute,
-                // so a match on any key's value passes.
                 query = query.Where(b => qry_attributes.Any(a => a.SnapshotId == b.SnapshotId));
             }
         }
@@ -1305,12 +1306,15 @@ public sealed class LocalBlobStorage : IBlobStorage
                 if (request.DestinationBlobId is not null &&
                     request.DestinationBlobId != request.BlobId)
                 {
-                    Blob? newBlob = await _db.FindAsync<Blob>(request.DestinationBlobId, cancellationToken);
+                    Blob? newBlob = await _db.FindAsync<Blob>([request.DestinationBlobId], cancellationToken);
                     if (newBlob is null)
+                    {
                         _db.Add(newBlob = new Blob
                         {
                             Id = request.DestinationBlobId
                         });
+                        await _db.SaveChangesAsync(cancellationToken);
+                    }
                     newBlob.LockId = request.LockId;
                     // The destination's lock is overwritten without checking any lock it may
                     // already hold.
@@ -1362,7 +1366,7 @@ public sealed class LocalBlobStorage : IBlobStorage
         CancellationToken cancellationToken = default)
         where T : class
     {
-        T? element = await _db.FindAsync<T>([Id, cancellationToken], cancellationToken: cancellationToken);
+        T? element = await _db.FindAsync<T>([Id], cancellationToken: cancellationToken);
         // A Detached entity would silently ignore property changes, so it is attached here. Attach
         // marks it Unchanged; later assignments are then detected as modifications.
         if (element is not null && _db.Entry(element).State == EntityState.Detached)
