@@ -38,7 +38,7 @@ public class StartTests(ServerFixture server)
             Assert.Equal(["Admin", "SA"], ((string?[])seeded[3]).Where(u => u is "Admin" or "SA"));
         }
 
-        string stamp;
+        string hash;
         object[] before;
         using (var scope = server.Factory.Services.CreateScope())
         {
@@ -46,16 +46,16 @@ public class StartTests(ServerFixture server)
             await roles.CreateAsync(new Role { Id = "A000.Restart", Name = "A000.Restart", TenantId = "A000" });
             var db = scope.ServiceProvider.GetRequiredService<SecurityDb>();
             before = await SeededAsync(db);
-            stamp = (await db.Users.SingleAsync(u => u.UserName == "Admin")).ConcurrencyStamp!;
+            hash = (await db.Users.SingleAsync(u => u.UserName == "Admin")).PasswordHash!;
         }
 
         await using var second = new WebApplicationFactory<Program>();
         using (var scope = second.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<SecurityDb>();
-            for (int i = 0; i < 120 && (await db.Users.AsNoTracking().SingleAsync(u => u.UserName == "Admin")).ConcurrencyStamp == stamp; i++)
+            // Seeding ends by giving Admin its password again, with a new salt.
+            for (int i = 0; i < 120 && !await db.Users.AnyAsync(u => u.UserName == "Admin" && u.PasswordHash != hash && u.PasswordHash != null); i++)
                 await Task.Delay(250);
-            await Task.Delay(500);
             Assert.Equal(before, await SeededAsync(db));
             Assert.NotNull(await db.Roles.FindAsync("A000.Restart"));
         }
