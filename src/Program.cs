@@ -10,6 +10,12 @@ using MelviZa.API.Workers;
 using MelviZa.Storage;
 
 var builder = WebApplication.CreateBuilder(args);
+// Names and attributes of blobs travel in headers, as UTF-8.
+builder.WebHost.ConfigureKestrel(options =>
+{
+    options.RequestHeaderEncodingSelector = _ => System.Text.Encoding.UTF8;
+    options.ResponseHeaderEncodingSelector = _ => System.Text.Encoding.UTF8;
+});
 
 builder.ConfigureDatabase();
 builder.ConfigureEmail();

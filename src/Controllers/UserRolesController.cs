@@ -98,7 +98,7 @@ public class UserRolesController : ControllerBase
                 return NotFound($"Azienda `{role.TenantId}` non trovata.");
         }
 
-        await _userManager.AddToRoleAsync(user, role.Id);
+        await _userManager.AddToRoleAsync(user, role.Name!);
         var emailConfirmationToken = await _userManager.GenerateEmailConfirmationTokenAsync(user);
 
         var message = new System.Text.StringBuilder(8192);
@@ -137,7 +137,7 @@ public class UserRolesController : ControllerBase
         {
             return BadRequest("Non è possibile togliersi dal gruppo amministratori");
         }
-        await _userManager.RemoveFromRoleAsync(user, role.Id);
+        await _userManager.RemoveFromRoleAsync(user, role.Name);
         return Ok();
     }
 }

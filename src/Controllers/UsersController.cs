@@ -385,10 +385,10 @@ public class UsersController(
             throw new Exception(string.Join(", ", createResult.Errors.Select(e => e.Description)));
         }
 
-        var isInRoleResult = await _userManager.IsInRoleAsync(user, role.Id);
+        var isInRoleResult = await _userManager.IsInRoleAsync(user, role.Name!);
         if (!isInRoleResult)
         {
-          var addResult = await _userManager.AddToRoleAsync(user, role.Id);
+          var addResult = await _userManager.AddToRoleAsync(user, role.Name!);
           if (!addResult.Succeeded)
             throw new Exception(string.Join(", ", addResult.Errors.Select(e => e.Description)));
         }

@@ -16,9 +16,14 @@ public sealed class IdentityEmailSender : IEmailSender<User>
     }
 
     /// <summary>
-    /// Only code-based flows are served. Link flows reaching these methods throw.
+    /// The confirmation link and the reset code are sent by e-mail. The reset link flow, which
+    /// the Identity endpoints don't use, throws.
     /// </summary>
-    public Task SendConfirmationLinkAsync(User user, string email, string confirmationLink) => throw new NotSupportedException();
+    public Task SendConfirmationLinkAsync(User user, string email, string confirmationLink)
+    {
+        var body = $"Ciao {user.Denominazione}, Utilizza il seguente link per confermare la tua email: <a href=\"{confirmationLink}\">{confirmationLink}</a>";
+        return SendEmailAsync("Conferma Email", email, body);
+    }
     public Task SendPasswordResetLinkAsync(User user, string email, string resetLink) => throw new NotSupportedException();
 
     public Task SendPasswordResetCodeAsync(User user, string email, string resetCode)   // usato se usi i codici

@@ -62,7 +62,8 @@ static class IdentitySettingsEx
             options.DefaultChallengeScheme = IdentityConstants.ApplicationScheme;
         });
 
-        builder.Services.Configure<CookieAuthenticationOptions>(options =>
+        // The Identity cookie reads the options named after its scheme.
+        builder.Services.ConfigureApplicationCookie(options =>
         {
             // Durata/rinnovo
             options.ExpireTimeSpan = TimeSpan.FromHours(12);

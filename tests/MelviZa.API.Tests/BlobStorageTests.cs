@@ -153,6 +153,17 @@ public class BlobStorageTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task AccentedNameAndAttributeTravelInHeadersAsUtf8()
+    {
+        var client = await server.SignInAsync();
+        var id = await NewBlobAsync(client, "città.txt", "documento");
+        Assert.Equal(0, Status(await PostAsync(client, "update-attributes", new { blobId = id, attributes = new { CITY = "Forlì" } })));
+        var pulled = await PullAsync(client, id);
+        Assert.Equal(HttpStatusCode.OK, pulled.StatusCode);
+        Assert.Equal(["città.txt", "Forlì"], new[] { "Blob-Name", "Blob-Attributes-CITY" }.Select(h => Header(pulled, h)));
+    }
+
+    [Fact]
     public async Task DeletedOrExpiredBlobsAreNotPulledUntilRestored()
     {
         var client = await server.SignInAsync();

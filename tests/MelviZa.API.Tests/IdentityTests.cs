@@ -180,6 +180,8 @@ public class IdentityTests(ServerFixture server)
         var sa = await server.SignInAsync();
         var u = Uid();
         await OkAsync(sa.PostAsJsonAsync(Api + "roles", Role(u, "A000")));
+        // A renamed role keeps its Id, which invite, import and removal are given.
+        await OkAsync(sa.PutAsJsonAsync(Api + "roles", new { id = "A000." + u, name = u + "x", tenantId = "A000", claims = Array.Empty<object>() }));
         foreach (var n in new[] { "a", "b" })
         {
             await OkAsync(sa.PostAsJsonAsync(Api + "users", new { userName = u + n, email = $"{u}{n}@local.ext", cognome = n }));
@@ -191,11 +193,23 @@ public class IdentityTests(ServerFixture server)
         await OkAsync(server.Factory.CreateClient().GetAsync($"{Api}confirmEmail?userId={b}&code={B64(Code(u + "b@local.ext"))}"));
         Assert.True((await FindAsync(u + "b"))!.EmailConfirmed);
 
+        await OkAsync(sa.PostAsJsonAsync(Api + "users/import-csv", new { roleId = "A000." + u, utenti = new[] { new { userName = u + "c", email = u + "c@local.ext" } } }));
+
         var list = await GetAsync(sa, $"user-roles?$roleId=A000.{u}&$orderby=UserName desc&$inlinecount=allpages");
-        Assert.Equal(2, list.GetProperty("count").GetInt32());
-        Assert.Equal([u + "b", u + "a"], Names(list.GetProperty("value")));
-        await OkAsync(sa.DeleteAsync(Api + "user-roles/" + list.GetProperty("value")[0].GetProperty("id").GetString()));
-        Assert.Equal([u + "a"], Names(await GetAsync(sa, $"user-roles?$roleId=A000.{u}")));
+        Assert.Equal(3, list.GetProperty("count").GetInt32());
+        Assert.Equal([u + "c", u + "b", u + "a"], Names(list.GetProperty("value")));
+        await OkAsync(sa.DeleteAsync(Api + "user-roles/" + list.GetProperty("value")[1].GetProperty("id").GetString()));
+        Assert.Equal([u + "a", u + "c"], Names(await GetAsync(sa, $"user-roles?$roleId=A000.{u}&$orderby=UserName")));
+    }
+
+    [Fact]
+    public async Task RegistrationMailsALinkThatConfirmsTheEmail()
+    {
+        var anonymous = server.Factory.CreateClient();
+        var to = Uid() + "@local.ext";
+        await OkAsync(anonymous.PostAsJsonAsync(Api + "register", new { email = to, password = "Pw-1" + to }));
+        await OkAsync(anonymous.GetAsync(WebUtility.HtmlDecode(Regex.Match(Mail(to).HtmlBody, "href=\"([^\"]+)\"").Groups[1].Value)));
+        Assert.True((await FindAsync(to))!.EmailConfirmed);
     }
 
     [Fact]

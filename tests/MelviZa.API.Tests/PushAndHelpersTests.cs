@@ -63,8 +63,7 @@ public class PushAndHelpersTests(ServerFixture server)
         using var vapid = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var vapidKey = vapid.ExportParameters(true);
         await using var app = await server.StartWithAsync(("Vapid:PublicKey", B64(Point(vapidKey))), ("Vapid:PrivateKey", B64(vapidKey.D!)));
-        var client = app.CreateClient();
-        (await client.PostAsJsonAsync("/api/identity/login?useCookies=true", new { email = "SA", password = ServerFixture.SaPassword })).EnsureSuccessStatusCode();
+        var client = await server.SignInAsync(app: app);
 
         Assert.Equal(B64(Point(vapidKey)), await client.GetStringAsync("/api/push/get-public-key"));
 

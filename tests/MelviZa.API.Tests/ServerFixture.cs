@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text;
 using MelviZa.API.Database.Tenants;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -85,6 +86,9 @@ public sealed class ServerFixture : IAsyncLifetime
     public static async Task<WebApplicationFactory<Program>> StartAsync()
     {
         var factory = new WebApplicationFactory<Program>();
+        // Kestrel, as in production: it is what checks header values.
+        factory.UseKestrel(0);
+        factory.StartServer();
         for (int i = 0; ; i++)
         {
             try
@@ -139,11 +143,15 @@ public sealed class ServerFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// A client signed in with the identity cookie, working on the given tenant.
+    /// A client of the program, or of the given instance, signed in with the identity cookie and
+    /// working on the given tenant.
     /// </summary>
-    public async Task<HttpClient> SignInAsync(string user = "SA", string? password = null, string tenant = "A000")
+    public async Task<HttpClient> SignInAsync(string user = "SA", string? password = null, string tenant = "A000", WebApplicationFactory<Program>? app = null)
     {
-        var client = Factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        // The program's client, as curl does, sends and reads header values as UTF-8; other instances run in memory.
+        var client = app?.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false }) ?? new HttpClient(new SocketsHttpHandler
+            { UseCookies = false, RequestHeaderEncodingSelector = (_, _) => Encoding.UTF8, ResponseHeaderEncodingSelector = (_, _) => Encoding.UTF8 })
+            { BaseAddress = Factory.ClientOptions.BaseAddress };
         var response = await client.PostAsJsonAsync("/api/identity/login?useCookies=true", new { email = user, password = password ?? SaPassword });
         response.EnsureSuccessStatusCode();
         client.DefaultRequestHeaders.Add("Cookie", string.Join("; ", response.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0])));

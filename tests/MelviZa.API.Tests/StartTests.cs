@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.RegularExpressions;
 using MelviZa.API.Database.Security;
 using MelviZa.API.Database.Security.Models;
 using Microsoft.AspNetCore.Identity;
@@ -64,10 +65,17 @@ public class StartTests(ServerFixture server)
     [Fact]
     public async Task LoginSetsACookieThatAuthorisesCalls()
     {
-        var anonymous = server.Factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var anonymous = server.Factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false, BaseAddress = server.Factory.ClientOptions.BaseAddress });
         var wrong = await anonymous.PostAsJsonAsync("/api/identity/login?useCookies=true", new { email = "SA", password = "wrong" });
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/identity/users/me")).StatusCode);
+
+        // The Identity cookie carries the settings ConfigureIdentity gives it.
+        var login = await anonymous.PostAsJsonAsync("/api/identity/login?useCookies=true", new { email = "SA", password = ServerFixture.SaPassword });
+        var cookie = login.Headers.GetValues("Set-Cookie").Single();
+        Assert.EndsWith("; path=/; secure; samesite=strict; httponly", cookie);
+        var expires = DateTimeOffset.Parse(Regex.Match(cookie, "expires=([^;]+)").Groups[1].Value) - DateTimeOffset.UtcNow;
+        Assert.InRange(expires, TimeSpan.FromHours(11.9), TimeSpan.FromHours(12));
 
         var client = await server.SignInAsync();
         var me = await client.GetFromJsonAsync<Dictionary<string, object>>("/api/identity/users/me");
