@@ -178,6 +178,7 @@ namespace MelviZa.API.Controllers
             // IT: Risponde con un appropriato errore se il documento non è trovati
             if (!response.Succeeded || response.Blob == null)
             {
+                await stream.DisposeAsync();
                 return NotFound();
             }
 
@@ -237,6 +238,7 @@ namespace MelviZa.API.Controllers
             // IT: Risponde con un appropriato errore se il documento non è trovati
             if (!response.Succeeded || response.Blob == null)
             {
+                await stream.DisposeAsync();
                 return NotFound();
             }
 

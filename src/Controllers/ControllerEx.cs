@@ -89,7 +89,7 @@ public static partial class ControllerEx
     {
         if (!queryString.TryGetValue("$orderby", out var orderbyString))
         {
-            return query.OrderBy(def);
+            return string.IsNullOrEmpty(def) ? query : query.OrderBy(def);
         }
 
         var odata = query as ODataQuery<T>;
@@ -138,10 +138,12 @@ public static partial class ControllerEx
     }
 
     // Dynamic OR of all values in the list
-    // produces: Id == @0 || Id == @1 || Id == @2
+    // produces: Id == @0 || Id == @1 || Id == @2; no values, no rows
     public static IQueryable<T1> WhereIn<T1, T2>(this IQueryable<T1> queryable, IEnumerable<T2> values, Func<T2, string> selector) where T1 : IModel
     {
         var list = values.Select(selector).ToArray();
+        if (list.Length == 0)
+            return queryable.Where(x => false);
         return queryable.Where(string.Join(" || ", list.Select((v, i) => $"Id == @{i}")), list);
     }
 

@@ -39,6 +39,12 @@ public partial class RolesController : ControllerBase
     {
         var query = db.Roles.AsQueryable();
 
+        // Solo i ruoli dell'azienda corrente, salvo per chi amministra le aziende
+        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(__session.TenantId ?? "", "Tenants.CanManage")))
+        {
+            query = query.Where(r => r.TenantId == __session.TenantId);
+        }
+
         query = query.ApplyFilter(Request.Query);
 
         int totalCount = await query.CountAsync();
@@ -142,7 +148,12 @@ public partial class RolesController : ControllerBase
 
             role.Name = TenantClaimHelper.ComposeRole(viewModel.TenantId, viewModel.Name);
 
-            await _roleManager.UpdateAsync(role);
+            var result = await _roleManager.UpdateAsync(role);
+
+            if (!result.Succeeded)
+            {
+                return BadRequest(string.Join(", ", result.Errors.Select(e => e.Description)));
+            }
 
             var roleClaims = await _roleManager.GetClaimsAsync(role);
 

@@ -78,7 +78,7 @@ public class UserRolesController : ControllerBase
     {
         if (string.IsNullOrWhiteSpace(viewModel.UserName))
         {
-                throw new NullReferenceException("Nome Utente Obbligatorio");
+                return BadRequest("Nome Utente Obbligatorio");
         }
         var user = await _userManager.FindByNameAsync(viewModel.UserName!);
         if (user == null || string.IsNullOrWhiteSpace(user.Email))
@@ -98,7 +98,11 @@ public class UserRolesController : ControllerBase
                 return NotFound($"Azienda `{role.TenantId}` non trovata.");
         }
 
-        await _userManager.AddToRoleAsync(user, role.Name!);
+        var result = await _userManager.AddToRoleAsync(user, role.Name!);
+        if (!result.Succeeded)
+        {
+                return BadRequest(string.Join(", ", result.Errors.Select(e => e.Description)));
+        }
         var emailConfirmationToken = await _userManager.GenerateEmailConfirmationTokenAsync(user);
 
         var message = new System.Text.StringBuilder(8192);
@@ -137,7 +141,8 @@ public class UserRolesController : ControllerBase
         {
             return BadRequest("Non è possibile togliersi dal gruppo amministratori");
         }
-        await _userManager.RemoveFromRoleAsync(user, role.Name);
+        var result = await _userManager.RemoveFromRoleAsync(user, role.Name);
+        if (!result.Succeeded) return BadRequest(string.Join(", ", result.Errors.Select(e => e.Description)));
         return Ok();
     }
 }

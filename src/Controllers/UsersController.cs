@@ -69,7 +69,9 @@ public class UsersController(
     me.Foto = user.Foto;
     me.Residenza = user.Residenza ?? "";
 
-    await _userManager.UpdateAsync(me);
+    var result = await _userManager.UpdateAsync(me);
+    if (!result.Succeeded)
+      return BadRequest(string.Join(",", result.Errors.Select(e => e.Code + ": " + e.Description)));
 
     return Ok(new UserVM
     {
@@ -250,6 +252,14 @@ public class UsersController(
 
     if (!string.IsNullOrWhiteSpace(viewModel.Password))
     {
+      // La nuova password viene validata prima di togliere quella attuale
+      foreach (var validator in _userManager.PasswordValidators)
+      {
+        var valid = await validator.ValidateAsync(_userManager, user, viewModel.Password);
+        if (!valid.Succeeded)
+          return BadRequest(string.Join(",", valid.Errors.Select(e => e.Code + ": " + e.Description)));
+      }
+
       var res = await _userManager.RemovePasswordAsync(user);
       if (!res.Succeeded)
         return BadRequest(string.Join(",", res.Errors.Select(e => e.Code + ": " + e.Description)));
@@ -262,6 +272,7 @@ public class UsersController(
     user.Email = viewModel.Email;
     user.UserName = viewModel.UserName;
     user.EmailConfirmed = viewModel.EmailConfirmed;
+    user.PhoneNumber = viewModel.Phone;
     user.PhoneNumberConfirmed = viewModel.PhoneConfirmed;
     user.LockoutEnd = viewModel.Disabled ? new DateTime(2100, 1, 1) : null;
     user.Foto = viewModel.Foto;
@@ -271,7 +282,9 @@ public class UsersController(
     user.Residenza = viewModel.Residenza ?? "";
     user.DataNascita = viewModel.DataNascita;
 
-    await _userManager.UpdateAsync(user);
+    var result = await _userManager.UpdateAsync(user);
+    if (!result.Succeeded)
+      return BadRequest(string.Join(",", result.Errors.Select(e => e.Code + ": " + e.Description)));
 
     viewModel.Password = "";
     return Ok(viewModel);

@@ -2,6 +2,7 @@ using MelviZa.API.Database.Security;
 using MelviZa.API.Services;
 using MelviZa.API.Settings;
 using MelviZa.Notifications;
+using MelviZa.Policy;
 using MelviZa.ViewModels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -36,6 +37,7 @@ namespace MelviZa.API.Controllers
         }
 
         [HttpPost("send")]
+        [MelviZaAuthorize(Roles = "Users.CanManage")]
         public async Task<IActionResult> SendNotificationAsync([FromBody] NotificationVM notification)
         {
             await _notificationService.NotifyAsync(notification.Topic, notification.Content, new[] { notification.RecipientId });

@@ -102,9 +102,12 @@ public class IdentityTests(ServerFixture server)
         Assert.All(claimed.EnumerateArray(), x => Assert.Equal(["A000"], Names(x.GetProperty("tenants"), "tenantId")));
 
         var id = (await FindAsync(u + "a"))!.Id;
-        await OkAsync(sa.PutAsJsonAsync(Api + "users", new { id, userName = u + "a", email = u + "a@local.ext", cognome = "Alfa", nome = "Uno" }));
-        Assert.Equal("Alfa Uno", (await FindAsync(u + "a"))!.Denominazione);
+        await OkAsync(sa.PutAsJsonAsync(Api + "users", new { id, userName = u + "a", email = u + "a@local.ext", cognome = "Alfa", nome = "Uno", phone = "3331234567" }));
+        Assert.Equal(("Alfa Uno", "3331234567"), ((await FindAsync(u + "a"))!.Denominazione, (await FindAsync(u + "a"))!.PhoneNumber));
         await OkAsync(sa.PutAsJsonAsync(Api + "users", new { id, userName = u + "a", email = u + "a@local.ext", password = "Pw-2" + u }));
+        // A refused password or user name leaves the account as it was.
+        await RefusedAsync(sa.PutAsJsonAsync(Api + "users", new { id, userName = u + "a", email = u + "a@local.ext", password = "x" }), HttpStatusCode.BadRequest, "PasswordTooShort");
+        await RefusedAsync(sa.PutAsJsonAsync(Api + "users", new { id, userName = u + "c", email = u + "a@local.ext" }), HttpStatusCode.BadRequest, "DuplicateUserName");
         await server.SignInAsync(u + "a", "Pw-2" + u);
 
         await OkAsync(sa.DeleteAsync(Api + "users/" + (await FindAsync(u + "b"))!.Id));
@@ -254,6 +257,8 @@ public class IdentityTests(ServerFixture server)
         await OkAsync(sa.PostAsJsonAsync(Api + "roles", Role(u + "Amministratori", "A000", "Groups.CanManage")));
         await OkAsync(sa.PostAsJsonAsync(Api + "roles", Role(u, "ZZZZ")));
         await OkAsync(sa.PostAsJsonAsync(Api + "user-roles", new { userName = u, roleId = admins }));
+        Assert.Equal([admins], Names(await GetAsync(plain, $"roles?$filter=substringof('{u}',Id)"), "id"));
+        await RefusedAsync(plain.PostAsJsonAsync("/api/push/send", new { topic = "x", content = "y", recipientId = (await FindAsync("SA"))!.Id }), HttpStatusCode.Forbidden);
         var groups = await server.SignInAsync(u, "Pw-1" + u);
         await RefusedAsync(groups.PostAsJsonAsync(Api + "roles", Role(u + "y", "ZZZZ")), HttpStatusCode.BadRequest, "aggiungere un ruolo");
         await RefusedAsync(groups.DeleteAsync(Api + "roles/ZZZZ." + u), HttpStatusCode.BadRequest, "eliminare un ruolo di una azienda");

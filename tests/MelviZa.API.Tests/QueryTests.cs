@@ -36,6 +36,9 @@ public class QueryTests(ServerFixture server)
         Assert.Equal("Groups.CanManage", Assert.Single(templates).Name);
 
         Assert.ThrowsAny<Exception>(() => db.ClaimTemplates.ApplyFilter(Query("?$filter=Name eq")).ToList());
+        // No $orderby and no default keeps the query's order; no values select no rows.
+        Assert.Equal(3, await db.ClaimTemplates.ApplyOrderBy(Query("")).CountAsync());
+        Assert.Empty(await db.Set<Tenant>().WhereIn(Array.Empty<string>(), v => v).ToListAsync());
     }
 
     public static bool IsBetween(int value, int low, int high) => low <= value && value < high;
