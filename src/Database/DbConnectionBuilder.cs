@@ -42,7 +42,7 @@ public sealed class DbConnectionBuilder
                 Password = _settings.Password,
                 InitialCatalog = _dbname,
                 Encrypt = true,
-                TrustServerCertificate = true,
+                TrustServerCertificate = false,
                 Authentication = SqlAuthenticationMethod.SqlPassword
             };
             // Compatibility level 100 makes EF Core emit SQL for older SQL Server versions, and

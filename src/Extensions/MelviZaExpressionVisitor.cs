@@ -40,9 +40,9 @@ internal sealed class MelviZaExpressionVisitor : ExpressionVisitor
           return Expression.Convert(expression, typeof(DateTime));
         }
         case "ToString":
-          // ToString is rebuilt with the visited target so rewrites below it are kept; the call
-          // itself is left for the provider.
-          return Expression.Call(typedExpression, node.Method);
+          // ToString is rebuilt with the visited target and arguments (format, provider) so
+          // rewrites below it are kept; the call itself is left for the provider.
+          return Expression.Call(typedExpression, node.Method, node.Arguments.Select(arg => Visit(arg)!));
         case "AddMonths" when typedExpression is not null:
         case "AddDays" when typedExpression is not null:
         case "AddMilliseconds" when typedExpression is not null:
@@ -198,8 +198,12 @@ internal sealed class MelviZaExpressionVisitor : ExpressionVisitor
     {
       var replaceMethod = typeof(string).GetMethod("Replace", [typeof(string), typeof(string)])
                           ?? throw new Exception("Impossibile trovare il metodo `String.Replace`");
+      // The params array overload gives its items one by one; an argument boxed to object is
+      // taken unboxed and turned to text with ToString.
       var arguments = node.Arguments
-                          .Select(arg => Visit(arg)!)
+                          .SelectMany(arg => arg is NewArrayExpression array ? array.Expressions : [arg])
+                          .Select(arg => Visit(arg is UnaryExpression { NodeType: ExpressionType.Convert } convert ? convert.Operand : arg)!)
+                          .Select(arg => arg.Type == typeof(string) ? arg : Expression.Call(arg, "ToString", null))
                           .ToArray();
 
       // string.Format is turned into chained Replace calls, "{0}" with the first argument, "{1}"

@@ -13,9 +13,9 @@ static class EmailSettingsEx
         {
             var emailSettings = sp.GetRequiredService<IOptions<EmailSettings>>().Value;
 
-            // Type is compared without regard to case. Any other value gives a sender that sends
-            // nothing, and no error is raised.
-            if (emailSettings.Type.ToLower() == "smtp")
+            // Type is compared without regard to case. Any other value, or none, gives a sender
+            // that sends nothing, and no error is raised.
+            if (emailSettings.Type?.ToLower() == "smtp")
                 return new SmtpEmailSender(emailSettings);
 
             return new NopEmailSender();

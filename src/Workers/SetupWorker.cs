@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace MelviZa.API.Workers;
 
-internal class SetupWorker(IServiceProvider sp) : BackgroundService
+internal class SetupWorker(IServiceProvider sp, ILogger<SetupWorker> logger) : BackgroundService
 {
 	protected override async Task ExecuteAsync(CancellationToken stoppingToken)
 	{
@@ -62,6 +62,11 @@ internal class SetupWorker(IServiceProvider sp) : BackgroundService
 						tenantScope.ServiceProvider.GetRequiredService<Session>().TenantId = tId;
 						var tenantDb = tenantScope.ServiceProvider.GetRequiredService<TenantDb>();
 						await tenantDb.Database.MigrateAsync(stoppingToken);
+					}
+					catch (Exception e) when (!stoppingToken.IsCancellationRequested)
+					{
+						// Una azienda che non migra non ferma le altre
+						logger.LogError(e, "Migrazione del database dell'azienda {TenantId} non riuscita", tId);
 					}
 					finally
 					{

@@ -141,6 +141,8 @@ public class IdentityTests(ServerFixture server)
     {
         var sa = await server.SignInAsync();
         var u = Uid();
+        // A tenant whose database can't be migrated doesn't stop the next ones.
+        Global.TenantsQueue.Enqueue(new string('X', 80));
         await OkAsync(sa.PostAsJsonAsync(Api + "tenants", new { name = u + "1" }));
         await OkAsync(sa.PostAsJsonAsync(Api + "tenants", new { name = u + "2" }));
 

@@ -53,12 +53,13 @@ public class QueryTests(ServerFixture server)
             .Where(t => t.Name.Left(4) == "Ammi" && t.Name.Right(3) == "one" && t.TenantId.In("A000,B000")
                 && !t.Name.IsEmpty() && t.Name.Like("Amm%") && t.Name.ContainsAny("xyz,zio", ",")
                 && t.Id.In(db.Set<Tenant>().Select(x => x.Id)) && IsBetween(t.Name.Length, 5, 20))
-            .Select(t => new { t.Id, Label = string.Format("{0}-{1}", t.TenantId, t.Name), Fresh = Global.Sys2015() })
+            .Select(t => new { t.Id, Label = string.Format("{0}-{1}-{2}-{3}", new object[] { t.TenantId, t.Name, t.Name.Length, t.Id }),
+                Year = new DateTime(2024, 5, 6).ToString("yyyy-MM"), Fresh = Global.Sys2015() })
             .AsExpanded()
             .ToListAsync();
 
         var row = Assert.Single(rows);
-        Assert.Equal("A000-Amministrazione", row.Label);
+        Assert.Equal(("A000-Amministrazione-15-A000", "2024-05"), (row.Label, row.Year));
         Assert.Matches("^[0-9a-f]{32}$", row.Fresh);
         Assert.Empty(await db.Set<Tenant>().Where(t => IsBetween(t.Name.Length, 1, 15)).AsExpanded().ToListAsync());
     }
