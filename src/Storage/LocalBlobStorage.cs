@@ -1095,7 +1095,8 @@ public sealed class LocalBlobStorage : IBlobStorage
         IQueryable<Blob> query,
         RetrieveRequest request)
     {
-        if (!string.IsNullOrEmpty(request.Hierarchy))
+        // With an Id the Id wins over the Hierarchy, which FilterByPath then skips
+        if (!string.IsNullOrEmpty(request.Hierarchy) && string.IsNullOrWhiteSpace(request.BlobId))
             return query;
 
         // Filter by Id
@@ -1227,8 +1228,8 @@ public sealed class LocalBlobStorage : IBlobStorage
 
     /// <summary>
     /// Copies a chosen snapshot into a new snapshot. It attaches the copy either to the same blob
-    /// or to DestinationBlobId, which is created when missing. The destination inherits the source
-    /// blob's LockEnd and the request's LockId.
+    /// or to DestinationBlobId, which is created when missing. A destination locked by another
+    /// holder is refused; otherwise it inherits the source blob's LockEnd and the request's LockId.
     /// </summary>
     public async Task<CopySnapshotResponse> CopySnapshotAsync(CopySnapshotRequest request, IProgress<ProgressEventArgs>? progressCallback = null, CancellationToken cancellationToken = default)
     {
@@ -1258,6 +1259,17 @@ public sealed class LocalBlobStorage : IBlobStorage
                 response = await IsDeletedAsync<CopySnapshotResponse>(request.BlobId, null, cancellationToken);
                 if (!response.Succeeded)
                     return response;
+
+                // Check Lock
+                // Il blob di destinazione (lo stesso se non indicato), se esiste, non deve
+                // essere bloccato da altri
+                // ================================================================
+                if (await _db.Blobs.AnyAsync(b => b.Id == (request.DestinationBlobId ?? request.BlobId), cancellationToken))
+                {
+                    response = await IsLockedAsync<CopySnapshotResponse>(request.DestinationBlobId ?? request.BlobId, request.LockId, cancellationToken);
+                    if (!response.Succeeded)
+                        return response;
+                }
 
                 BlobSnapshot? snapshot = await FindAsync<BlobSnapshot>(request.SnapshotId, cancellationToken);
                 if (snapshot is null)
@@ -1316,8 +1328,7 @@ public sealed class LocalBlobStorage : IBlobStorage
                         await _db.SaveChangesAsync(cancellationToken);
                     }
                     newBlob.LockId = request.LockId;
-                    // The destination's lock is overwritten without checking any lock it may
-                    // already hold.
+                    // The destination's lock, checked above, passes to the request's LockId.
                     newBlob.LockEnd = blob.LockEnd;
                     snapshot.BlobId = newBlob.Id;
 

@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using MelviZa.IO;
+using MelviZa.Storage;
+using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 
 namespace MelviZa.API.Tests;
@@ -218,6 +220,25 @@ public class BlobStorageTests(ServerFixture server)
 
         await Task.Delay(1500);
         Assert.Equal(0, Status(await PostAsync(client, "acquire-lock", new { blobId = id, lockId = "K3", lockTimeout = 0 })));
+    }
+
+    [Fact]
+    public async Task CopySnapshotOntoABlobLockedByAnotherIsRefused()
+    {
+        var client = await server.SignInAsync();
+        var source = await NewBlobAsync(client, "src.txt", "origine");
+        var destination = await NewBlobAsync(client, "dst.txt", "destinazione");
+        Assert.Equal(0, Status(await PostAsync(client, "acquire-lock", new { blobId = destination, lockId = "K1", lockTimeout = 0 })));
+        using var scope = server.Factory.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<Session>().TenantId = "A000";
+        var storage = scope.ServiceProvider.GetRequiredService<IBlobStorage>();
+        var copy = new CopySnapshotRequest { BlobId = source, SnapshotId = Header(await PullAsync(client, source), "Blob-SnapshotId"), DestinationBlobId = destination, LockId = "K2" };
+
+        Assert.Equal(FileOperationStatus.Locked, (await storage.CopySnapshotAsync(copy)).Status);
+        Assert.Equal("destinazione", await PullTextAsync(client, destination));
+        copy.LockId = "K1";
+        Assert.True((await storage.CopySnapshotAsync(copy)).Succeeded);
+        Assert.Equal("origine", await PullTextAsync(client, destination));
     }
 
     private static byte[] Image(int width, int height, SKEncodedImageFormat format)
