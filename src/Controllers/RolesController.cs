@@ -56,7 +56,8 @@ public partial class RolesController : ControllerBase
         var role = await query.Select(r => new RoleVM()
         {
             Id = r.Id,
-            Name = r.Name
+            Name = r.Name,
+            TenantId = r.TenantId
         }).ToListAsync();
 
         var roleClaims = await db.RoleClaims.Where(rc => rc.ClaimType == "Permission").ToLookupAsync(rc => rc.RoleId);

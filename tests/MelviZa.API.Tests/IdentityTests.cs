@@ -125,7 +125,7 @@ public class IdentityTests(ServerFixture server)
         var response = await sa.GetAsync($"{Api}roles?$filter=Id eq 'A000.{u}'");
         Assert.Equal("1", response.Headers.GetValues("X-Total-Count").Single());
         var role = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement[0];
-        Assert.Equal("A000." + u + "x", role.GetProperty("name").GetString());
+        Assert.Equal(("A000." + u + "x", "A000"), (role.GetProperty("name").GetString(), role.GetProperty("tenantId").GetString()));
         Assert.Equal(["Groups.CanManage", "Tenants.CanManage", "Users.CanManage"], Names(role.GetProperty("claims"), "claimId"));
         Assert.Equal([true, false, false], role.GetProperty("claims").EnumerateArray().Select(c => c.GetProperty("isSelected").GetBoolean()));
 
