@@ -103,7 +103,8 @@ public class IdentityTests(ServerFixture server)
 
         var id = (await FindAsync(u + "a"))!.Id;
         await OkAsync(sa.PutAsJsonAsync(Api + "users", new { id, userName = u + "a", email = u + "a@local.ext", cognome = "Alfa", nome = "Uno", phone = "3331234567" }));
-        Assert.Equal(("Alfa Uno", "3331234567"), ((await FindAsync(u + "a"))!.Denominazione, (await FindAsync(u + "a"))!.PhoneNumber));
+        var updated = (await FindAsync(u + "a"))!;
+        Assert.Equal(("Alfa Uno", "3331234567"), (updated.Denominazione, updated.PhoneNumber));
         await OkAsync(sa.PutAsJsonAsync(Api + "users", new { id, userName = u + "a", email = u + "a@local.ext", password = "Pw-2" + u }));
         // A refused password or user name leaves the account as it was.
         await RefusedAsync(sa.PutAsJsonAsync(Api + "users", new { id, userName = u + "a", email = u + "a@local.ext", password = "x" }), HttpStatusCode.BadRequest, "PasswordTooShort");
