@@ -4,7 +4,7 @@ using Lib.Net.Http.WebPush.Authentication;
 
 namespace MelviZa.API.Settings;
 
-static class VapidSettigsEx
+static class VapidSettingsEx
 {
     public static void ConfigureVapid(this WebApplicationBuilder builder)
     {
