@@ -33,23 +33,23 @@ public class UserRolesController : ControllerBase
     public async Task<IActionResult> GetAsync()
     {
         var odataParams = Request.Query;
-        var users = db.UserRoles.AsQueryable();
-        var roles = db.Users.AsQueryable();
+        var userRoles = db.UserRoles.AsQueryable();
+        var users = db.Users.AsQueryable();
         if(odataParams.TryGetValue("$roleId", out var roleId))
         {
             var roleIdValue = roleId.FirstOrDefault();
-            users = users.Where(r => r.RoleId == roleIdValue);
+            userRoles = userRoles.Where(r => r.RoleId == roleIdValue);
         }
         if (User.Identity != null && User.Identity.Name != "SA")
         {
-            roles = roles.Where(u => u.UserName != "SA");
+            users = users.Where(u => u.UserName != "SA");
         }
         if (User.Identity != null && User.Identity.Name != "SA" && User.Identity.Name != "Admin")
         {
-            roles = roles.Where(u => u.UserName != "SA" && u.UserName != "Admin");
+            users = users.Where(u => u.UserName != "SA" && u.UserName != "Admin");
         }
-        roles = roles.ApplyFilter(odataParams, null);
-        var query = users.Join(roles, ur => ur.UserId, u => u.Id, (ur, u) => new
+        users = users.ApplyFilter(odataParams, null);
+        var query = userRoles.Join(users, ur => ur.UserId, u => u.Id, (ur, u) => new
         {
             u.Denominazione,
             u.Cognome,
