@@ -31,7 +31,7 @@ namespace MelviZa.API.Controllers
             _notificationService  = service;
         }
         [HttpGet("get-public-key")]
-        public IActionResult GetPublicApiAsync()
+        public IActionResult GetPublicKey()
         {
             return Ok(_options.Value.PublicKey);
         }
@@ -52,18 +52,18 @@ namespace MelviZa.API.Controllers
                 throw new Exception("Impossibile registrare la sottoscrizione");
             }
 
-            var userIdt = User.FindFirst(NameIdentifier)?.Value;
-            if (string.IsNullOrWhiteSpace(userIdt))
+            var userId = User.FindFirst(NameIdentifier)?.Value;
+            if (string.IsNullOrWhiteSpace(userId))
             {
                 return Unauthorized();
             }
 
-            await foreach (var sub in _db.Set<WebPushSubscription>().Where(s => s.UserId == userIdt).AsAsyncEnumerable())
+            await foreach (var sub in _db.Set<WebPushSubscription>().Where(s => s.UserId == userId).AsAsyncEnumerable())
             {
                 _db.Remove(sub);
             }
 
-            subscription.UserId = userIdt;
+            subscription.UserId = userId;
 
             _db.Add(subscription);
             await _db.SaveChangesAsync();
