@@ -21,8 +21,8 @@ public static class IQueryableEx
     var queryCompiler = typeof(EntityQueryProvider).GetField("_queryCompiler", flags)!.GetValue(query.Provider)!;
     var queryContextFactory = queryCompiler.GetType().GetField("_queryContextFactory", flags)!.GetValue(queryCompiler)!;
     var dependencies = typeof(RelationalQueryContextFactory).GetProperty("Dependencies", flags)!.GetValue(queryContextFactory)!;
-    var stateManagerProperty = typeof(DbContext).Assembly.GetType(typeof(Microsoft.EntityFrameworkCore.Query.QueryContextDependencies).FullName!)!.GetProperty("StateManager", flags | BindingFlags.Public)!.GetValue(dependencies)!;
-    return ((Microsoft.EntityFrameworkCore.ChangeTracking.Internal.IStateManager)stateManagerProperty).Context!;
+    var stateManager = typeof(DbContext).Assembly.GetType(typeof(Microsoft.EntityFrameworkCore.Query.QueryContextDependencies).FullName!)!.GetProperty("StateManager", flags | BindingFlags.Public)!.GetValue(dependencies)!;
+    return ((Microsoft.EntityFrameworkCore.ChangeTracking.Internal.IStateManager)stateManager).Context!;
   }
 
   /// <summary>
@@ -37,14 +37,14 @@ public static class IQueryableEx
 
     // Last matching overload is the string-path Include; its generic argument is the runtime
     // element type of the query.
-    var _includeMethodInfo = typeof(EntityFrameworkQueryableExtensions).GetMethods(BindingFlags.Static | BindingFlags.Public).Last
+    var includeMethodInfo = typeof(EntityFrameworkQueryableExtensions).GetMethods(BindingFlags.Static | BindingFlags.Public).Last
       (m => m.Name == nameof(EntityFrameworkQueryableExtensions.Include) && m.GetParameters()[1].ParameterType == typeof(string))
       .MakeGenericMethod(query.ElementType);
 
     // A comma-separated path applies one Include per segment, in order; segments are not trimmed.
     var includes = path.Split(',');
     foreach (var include in includes)
-      query = (IQueryable?)_includeMethodInfo.Invoke(null, [query, include])
+      query = (IQueryable?)includeMethodInfo.Invoke(null, [query, include])
               ?? throw new Exception($"Impossibile applicare la seguente include `{include}`");
 
     return query;
@@ -58,9 +58,9 @@ public static class IQueryableEx
 
   public static IQueryable AsExpanded(this IQueryable queryable)
   {
-    var iqev = new MelviZaExpressionVisitor();
+    var visitor = new MelviZaExpressionVisitor();
     // The rewritten tree goes back to the same provider, so the result is still a deferred query.
-    return queryable.Provider.CreateQuery(iqev.Visit(queryable.Expression));
+    return queryable.Provider.CreateQuery(visitor.Visit(queryable.Expression));
   }
 
   public static IQueryable<T> AsExpanded<T>(this IQueryable<T> queryable)

@@ -21,13 +21,13 @@ static class MicrosoftSettingsEx
             };
 
             // The cache file is CacheFileName inside CacheDirectory.
-            var builderSt = new StorageCreationPropertiesBuilder(settings.TokenCache.CacheFileName, settings.TokenCache.CacheDirectory);
+            var propertiesBuilder = new StorageCreationPropertiesBuilder(settings.TokenCache.CacheFileName, settings.TokenCache.CacheDirectory);
 
             // On Linux this writes the cache as a plain file instead of using the keyring.
             if (settings.TokenCache.WithLinuxUnprotectedFiles)
-                builderSt.WithLinuxUnprotectedFile();
+                propertiesBuilder.WithLinuxUnprotectedFile();
 
-            return builderSt.Build();
+            return propertiesBuilder.Build();
         });
 
         builder.Services.AddSingleton<IPublicClientApplication>(sp =>
@@ -43,11 +43,11 @@ static class MicrosoftSettingsEx
                 .Build();
 
             // The DI factory cannot await, so the helper is created by blocking on it.
-            var s = MsalCacheHelper.CreateAsync(scope.ServiceProvider.GetRequiredService<StorageCreationProperties>()).ConfigureAwait(false).GetAwaiter().GetResult();
+            var cacheHelper = MsalCacheHelper.CreateAsync(scope.ServiceProvider.GetRequiredService<StorageCreationProperties>()).ConfigureAwait(false).GetAwaiter().GetResult();
 
 
             // Saves the user token cache to the file, so cached sign-ins outlive a restart.
-            s.RegisterCache(clientApp.UserTokenCache);
+            cacheHelper.RegisterCache(clientApp.UserTokenCache);
 
             return clientApp;
         });

@@ -14,13 +14,13 @@ public class MySqlSecurityDbContextFactory : IDesignTimeDbContextFactory<MySqlSe
     {
         // The shared security store lives in its own database, "<AppName>_SICUREZZE", separate
         // from the tenant databases.
-        DbConnectionBuilder x = new DbConnectionBuilder(Global.AppName + "_SICUREZZE", new DatabaseSettings()
+        DbConnectionBuilder connectionBuilder = new DbConnectionBuilder(Global.AppName + "_SICUREZZE", new DatabaseSettings()
         {
             Host = "localhost:3306",
             Username = "root",
             Password = Environment.GetEnvironmentVariable("DB_PASSWORD") ?? "<DB_PASSWORD>",
             IntegratedSecurity = false
         });
-        return new MySqlSecurityDb(x.Build());
+        return new MySqlSecurityDb(connectionBuilder.Build());
     }
 }

@@ -31,13 +31,13 @@ public abstract class SecurityDb(DbContextOptions options)
         builder.ApplyConfiguration(new TenantConfiguration());
         builder.ApplyConfiguration(new WebPushSubscriptionConfiguration());
 
-        var eeu = builder.Entity<User>();
-        eeu.Property(m => m.Foto).IsUnicode(false);
-        eeu.Property(m => m.Denominazione).HasMaxLength(250).IsUnicode(false);
-        eeu.Property(m => m.Cognome).HasMaxLength(100).IsUnicode(false);
-        eeu.Property(m => m.Nome).HasMaxLength(100).IsUnicode(false);
+        var user = builder.Entity<User>();
+        user.Property(m => m.Foto).IsUnicode(false);
+        user.Property(m => m.Denominazione).HasMaxLength(250).IsUnicode(false);
+        user.Property(m => m.Cognome).HasMaxLength(100).IsUnicode(false);
+        user.Property(m => m.Nome).HasMaxLength(100).IsUnicode(false);
         // The "date" column type drops the time part of DataNascita.
-        eeu.Property(m => m.DataNascita).HasColumnType("date");
-        eeu.Property(m => m.Residenza).HasMaxLength(250);
+        user.Property(m => m.DataNascita).HasColumnType("date");
+        user.Property(m => m.Residenza).HasMaxLength(250);
     }
 }

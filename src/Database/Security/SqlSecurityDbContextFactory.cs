@@ -10,7 +10,7 @@ public class SqlSecurityDbContextFactory : IDesignTimeDbContextFactory<SqlServer
     {
         // SQL Server uses a comma before the port ("host,1433"), which is handed to DataSource
         // unchanged and not split.
-        DbConnectionBuilder x = new DbConnectionBuilder(Global.AppName + "_SICUREZZE", new DatabaseSettings()
+        DbConnectionBuilder connectionBuilder = new DbConnectionBuilder(Global.AppName + "_SICUREZZE", new DatabaseSettings()
         {
             Provider = "SqlServer",
             Host = "localhost,1433",
@@ -18,6 +18,6 @@ public class SqlSecurityDbContextFactory : IDesignTimeDbContextFactory<SqlServer
             Password = Environment.GetEnvironmentVariable("DB_PASSWORD") ?? "<DB_PASSWORD>",
             IntegratedSecurity = false
         });
-        return new SqlServerSecurityDb(x.Build());
+        return new SqlServerSecurityDb(connectionBuilder.Build());
     }
 }

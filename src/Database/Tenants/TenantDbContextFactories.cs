@@ -11,14 +11,14 @@ public class MySqlTenantDbContextFactory : IDesignTimeDbContextFactory<MySqlTena
 {
     public MySqlTenantDb CreateDbContext(string[] args)
     {
-        DbConnectionBuilder x = new DbConnectionBuilder(Global.AppName + "_A000", new DatabaseSettings()
+        DbConnectionBuilder connectionBuilder = new DbConnectionBuilder(Global.AppName + "_A000", new DatabaseSettings()
         {
             Host = "localhost:3306",
             Username = "root",
             Password = Environment.GetEnvironmentVariable("DB_PASSWORD") ?? "<DB_PASSWORD>",
             IntegratedSecurity = false
         });
-        return new MySqlTenantDb(new Session { TenantId = "A000" }, x.Build());
+        return new MySqlTenantDb(new Session { TenantId = "A000" }, connectionBuilder.Build());
     }
 }
 
@@ -26,7 +26,7 @@ public class SqlTenantDbContextFactory : IDesignTimeDbContextFactory<SqlServerTe
 {
     public SqlServerTenantDb CreateDbContext(string[] args)
     {
-        DbConnectionBuilder x = new DbConnectionBuilder(Global.AppName + "_A000", new DatabaseSettings()
+        DbConnectionBuilder connectionBuilder = new DbConnectionBuilder(Global.AppName + "_A000", new DatabaseSettings()
         {
             Provider = "SqlServer",
             Host = "localhost,1433",
@@ -34,6 +34,6 @@ public class SqlTenantDbContextFactory : IDesignTimeDbContextFactory<SqlServerTe
             Password = Environment.GetEnvironmentVariable("DB_PASSWORD") ?? "<DB_PASSWORD>",
             IntegratedSecurity = false
         });
-        return new SqlServerTenantDb(new Session { TenantId = "A000" }, x.Build());
+        return new SqlServerTenantDb(new Session { TenantId = "A000" }, connectionBuilder.Build());
     }
 }
