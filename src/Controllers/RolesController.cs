@@ -20,13 +20,13 @@ public partial class RolesController : ControllerBase
 {
     private RoleManager<Role> _roleManager { get; }
 
-    private Session __session;
+    private Session _session;
     private readonly SecurityDb db;
 
     public RolesController(SecurityDb db, RoleManager<Role> roleManager, Session session)
     {
         _roleManager = roleManager;
-        __session = session;
+        _session = session;
 
         this.db = db ?? throw new ArgumentNullException(nameof(db));
     }
@@ -40,9 +40,9 @@ public partial class RolesController : ControllerBase
         var query = db.Roles.AsQueryable();
 
         // Solo i ruoli dell'azienda corrente, salvo per chi amministra le aziende
-        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(__session.TenantId ?? "", "Tenants.CanManage")))
+        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage")))
         {
-            query = query.Where(r => r.TenantId == __session.TenantId);
+            query = query.Where(r => r.TenantId == _session.TenantId);
         }
 
         query = query.ApplyFilter(Request.Query);
@@ -53,7 +53,7 @@ public partial class RolesController : ControllerBase
 
         query = query.ApplyPagination(Request.Query);
 
-        var role = await query.Select(r => new RoleVM()
+        var roles = await query.Select(r => new RoleVM()
         {
             Id = r.Id,
             Name = r.Name,
@@ -62,11 +62,11 @@ public partial class RolesController : ControllerBase
 
         var roleClaims = await db.RoleClaims.Where(rc => rc.ClaimType == "Permission").ToLookupAsync(rc => rc.RoleId);
 
-        var claimTemplate = await db.ClaimTemplates.ToListAsync();
+        var claimTemplates = await db.ClaimTemplates.ToListAsync();
 
-        foreach (var roleVM in role)
+        foreach (var roleVM in roles)
         {
-            foreach (var claim in claimTemplate)
+            foreach (var claim in claimTemplates)
             {
                 var currentClaim = roleClaims[roleVM.Id].FirstOrDefault(c => c.ClaimValue?.EndsWith(claim.Name) == true);
 
@@ -91,14 +91,14 @@ public partial class RolesController : ControllerBase
 
         Response.Headers.Add("X-Total-Count", totalCount.ToString());
 
-        return Ok(role);
+        return Ok(roles);
     }
 
     [HttpPost]
     [MelviZaAuthorize(Roles = "Groups.CanManage")]
     public async Task<IActionResult> Post([FromBody] RoleVM viewModel)
     {
-        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(__session.TenantId ?? "", "Tenants.CanManage")) && __session.TenantId != viewModel.TenantId)
+        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage")) && _session.TenantId != viewModel.TenantId)
         {
             return BadRequest("Non è possibile aggiungere un ruolo ad una azienda di cui non si è amministratori.");
         }
@@ -142,7 +142,7 @@ public partial class RolesController : ControllerBase
                 return NotFound();
             }
 
-            if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(__session.TenantId ?? "", "Tenants.CanManage")) && (__session.TenantId != role.TenantId || __session.TenantId != viewModel.TenantId))
+            if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage")) && (_session.TenantId != role.TenantId || _session.TenantId != viewModel.TenantId))
             {
                 return BadRequest("Non è possibile modificare un ruolo di una azienda di cui non si è amministratori.");
             }
@@ -197,7 +197,7 @@ public partial class RolesController : ControllerBase
             return BadRequest("Non è possibile eliminare il Ruolo Amministratori.");
         }
 
-        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(__session.TenantId ?? "", "Tenants.CanManage")) && __session.TenantId != role.TenantId)
+        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage")) && _session.TenantId != role.TenantId)
         {
             return BadRequest("Non è possibile eliminare un ruolo di una azienda di cui non si è amministratori.");
         }
