@@ -266,17 +266,17 @@ public sealed class LocalBlobStorage : IBlobStorage
                 // ================================================================
                 if (!string.IsNullOrWhiteSpace(request.LockId))
                 {
-                    AcquireLockResponse aquireLockResponse = await AcquireLockAsync(new()
+                    AcquireLockResponse acquireLockResponse = await AcquireLockAsync(new()
                     {
                         BlobId = blob.Id,
                         LockId = request.LockId,
                         LockTimeout = request.LockTimeout ?? 15
                     }, cancellationToken);
-                    if (!aquireLockResponse.Succeeded)
+                    if (!acquireLockResponse.Succeeded)
                         return new PushResponse
                         {
-                            ErrorMessage = aquireLockResponse.ErrorMessage,
-                            Status = aquireLockResponse.Status
+                            ErrorMessage = acquireLockResponse.ErrorMessage,
+                            Status = acquireLockResponse.Status
                         };
                 }
 
@@ -1034,7 +1034,7 @@ public sealed class LocalBlobStorage : IBlobStorage
     /// <summary>
     /// Removes on-disk snapshot folders that have no matching snapshot record, logging each deleted
     /// entry and counting it in Cleaned. Existence is checked one Id at a time against the
-    /// database. The `blobs` array loaded here is not used by the loop.
+    /// database.
     /// </summary>
     public async Task<CleanResponse> CleanAsync(
         CleanRequest request,
@@ -1051,7 +1051,6 @@ public sealed class LocalBlobStorage : IBlobStorage
             // Eliminiamo anche le cartelle di blobs o snapshot vuote
             // ================================================================
             int count = 0;
-            Blob[] blobs = await _db.Blobs.ToArrayAsync(cancellationToken);
             foreach (var batch in BlobFileSystem.GetSnapshotsInChunk(session.TenantId ?? "A000"))
             {
                 foreach (var snapshotId in await batch.EachAsync(async sid => await _db.Snapshots.AnyAsync(s => s.Id == sid, cancellationToken))
@@ -1071,7 +1070,7 @@ public sealed class LocalBlobStorage : IBlobStorage
 
                         await _db.LogAsync(
                             OperationType.Statistic,
-                            $"cleanRequired",
+                            "cleanRequired",
                             item,
                             "Cleaner Service",
                             cancellationToken);
@@ -1373,11 +1372,11 @@ public sealed class LocalBlobStorage : IBlobStorage
     /// when the context's query tracking is set to NoTracking.
     /// </summary>
     private async Task<T?> FindAsync<T>(
-        string Id,
+        string id,
         CancellationToken cancellationToken = default)
         where T : class
     {
-        T? element = await _db.FindAsync<T>([Id], cancellationToken: cancellationToken);
+        T? element = await _db.FindAsync<T>([id], cancellationToken: cancellationToken);
         // A Detached entity would silently ignore property changes, so it is attached here. Attach
         // marks it Unchanged; later assignments are then detected as modifications.
         if (element is not null && _db.Entry(element).State == EntityState.Detached)
