@@ -137,7 +137,7 @@ public static class CursorEx
         crs.Add(result);
 
     // Rows are converted to T through the MelviZa.Extensions cursor helper, not MapTo.
-    cursor.AddRange((T[])MelviZa.Extensions.CursorEx.ToCursor<T>(crs));
+    cursor.AddRange(MelviZa.Extensions.CursorEx.ToCursor<T>(crs));
     return cursor;
   }
 }

@@ -12,6 +12,4 @@ public class Cursor<T> : List<T>
     public Cursor(IEnumerable<T> items) : base(items)
     {
     }
-
-    public static explicit operator T[](Cursor<T> cursor) => cursor.ToArray();
 }
