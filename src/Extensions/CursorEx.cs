@@ -131,13 +131,13 @@ public static class CursorEx
   {
     var queryAsync = queryable.AsExpanded().OfType<object?>().AsAsyncEnumerable().WithCancellation(cancellationToken);
 
-    var crs = new Cursor<object?>();
+    var rows = new Cursor<object?>();
     await foreach (var result in queryAsync)
       if (result is not null)
-        crs.Add(result);
+        rows.Add(result);
 
     // Rows are converted to T through the MelviZa.Extensions cursor helper, not MapTo.
-    cursor.AddRange(MelviZa.Extensions.CursorEx.ToCursor<T>(crs));
+    cursor.AddRange(MelviZa.Extensions.CursorEx.ToCursor<T>(rows));
     return cursor;
   }
 }

@@ -28,11 +28,11 @@ public class NotificationService
         {
             var subscription = new PushSubscription { Endpoint = row.Endpoint, Keys = new Dictionary<string, string> { ["p256dh"] = row.P256Dh, ["auth"] = row.Auth } };
 
-            var req = new PushMessage($"{topic}: {content}");
+            var message = new PushMessage($"{topic}: {content}");
 
             try
             {
-                await pushService.RequestPushMessageDeliveryAsync(subscription, req, CancellationToken.None);
+                await pushService.RequestPushMessageDeliveryAsync(subscription, message, CancellationToken.None);
             }
             catch (PushServiceClientException ex) when (
                 ex.StatusCode == HttpStatusCode.NotFound ||   // 404 → endpoint non valido
