@@ -34,13 +34,17 @@ public partial class RolesController : ControllerBase
     [GeneratedRegex("\\w{4}\\.(.+)")]
     private static partial Regex ClearNameRegex();
 
+    // Chi ha Tenants.CanManage nell'azienda corrente amministra i ruoli di tutte le aziende
+    private bool CanManageTenants() =>
+        User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage"));
+
     [HttpGet]
     public async Task<IActionResult> GetAsync()
     {
         var query = db.Roles.AsQueryable();
 
         // Solo i ruoli dell'azienda corrente, salvo per chi amministra le aziende
-        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage")))
+        if (!CanManageTenants())
         {
             query = query.Where(r => r.TenantId == _session.TenantId);
         }
@@ -98,7 +102,7 @@ public partial class RolesController : ControllerBase
     [MelviZaAuthorize(Roles = "Groups.CanManage")]
     public async Task<IActionResult> Post([FromBody] RoleVM viewModel)
     {
-        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage")) && _session.TenantId != viewModel.TenantId)
+        if (!CanManageTenants() && _session.TenantId != viewModel.TenantId)
         {
             return BadRequest("Non è possibile aggiungere un ruolo ad una azienda di cui non si è amministratori.");
         }
@@ -142,7 +146,7 @@ public partial class RolesController : ControllerBase
                 return NotFound();
             }
 
-            if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage")) && (_session.TenantId != role.TenantId || _session.TenantId != viewModel.TenantId))
+            if (!CanManageTenants() && (_session.TenantId != role.TenantId || _session.TenantId != viewModel.TenantId))
             {
                 return BadRequest("Non è possibile modificare un ruolo di una azienda di cui non si è amministratori.");
             }
@@ -197,7 +201,7 @@ public partial class RolesController : ControllerBase
             return BadRequest("Non è possibile eliminare il Ruolo Amministratori.");
         }
 
-        if (!User.HasClaim(c => c.Type == "Permission" && c.Value == TenantClaimHelper.Compose(_session.TenantId ?? "", "Tenants.CanManage")) && _session.TenantId != role.TenantId)
+        if (!CanManageTenants() && _session.TenantId != role.TenantId)
         {
             return BadRequest("Non è possibile eliminare un ruolo di una azienda di cui non si è amministratori.");
         }
