@@ -15,14 +15,10 @@ public sealed class BlobFile : IDisposable
 
     private readonly List<Stream> openStreams = [];
 
-    public string BlobId { get; }
-    public string SnapshotId { get; }
     public string Folder { get; }
 
     public BlobFile(string tenantId, string blobId, string snapshotId)
     {
-        BlobId = blobId;
-        SnapshotId = snapshotId;
         Folder = GetFolder(tenantId, snapshotId);
     }
 
