@@ -1263,7 +1263,7 @@ public sealed class LocalBlobStorage : IBlobStorage
                 // Il blob di destinazione (lo stesso se non indicato), se esiste, non deve
                 // essere bloccato da altri
                 // ================================================================
-                if (await _db.Blobs.AnyAsync(b => b.Id == (request.DestinationBlobId ?? request.BlobId), cancellationToken))
+                if (await FindAsync<Blob>(request.DestinationBlobId ?? request.BlobId, cancellationToken) is not null)
                 {
                     response = await IsLockedAsync<CopySnapshotResponse>(request.DestinationBlobId ?? request.BlobId, request.LockId, cancellationToken);
                     if (!response.Succeeded)
